@@ -73,7 +73,7 @@ public sealed class WorldInstallerPlugin : BaseUnityPlugin
             var field = AccessTools.Field(typeof(FejdStartup), "m_worldStart");
             var button = field?.GetValue(startup) as Button;
             if (button == null) return;
-            if (!storageProbeDone) { storageProbeDone = true; Logger.LogInfo("3.2 UI initialized"); }
+            if (!storageProbeDone) { storageProbeDone = true; Logger.LogInfo("3.2 UI initialized"); ProbeStorage(startup); }
             // The checkbox is rebuilt only when the menu creates a new Start button; otherwise the
             // existing clone stays.
             if (ui != null && startButton == button) return;

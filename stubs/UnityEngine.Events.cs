@@ -1,0 +1,13 @@
+// Stand-in for Unity's events: a list of listeners called in order.
+using System.Collections.Generic;
+
+namespace UnityEngine.Events;
+
+public delegate void UnityAction<T0>(T0 arg0);
+
+public class UnityEvent<T0>
+{
+    private readonly List<UnityAction<T0>> listeners = new();
+    public void AddListener(UnityAction<T0> call) => listeners.Add(call);
+    public void Invoke(T0 arg0) { foreach (var call in listeners.ToArray()) call(arg0); }
+}
