@@ -48,7 +48,7 @@ public class Object
         copy.Components.Clear();
         foreach (var component in original.Components)
         {
-            var clone = (Component)component.MemberwiseCopy();
+            var clone = (Component)component.MemberwiseClone();
             clone.gameObject = copy;
             copy.Components.Add(clone);
             if (clone is Transform transform) { transform.Children = new(); transform.Parent = null; copy.transform = transform; }
@@ -56,8 +56,6 @@ public class Object
         foreach (var child in original.transform.Children) Copy(child.gameObject).transform.parent = copy.transform;
         return copy;
     }
-
-    internal object MemberwiseCopy() => MemberwiseClone();
 }
 
 public sealed class GameObject : Object
