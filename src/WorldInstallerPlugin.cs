@@ -177,6 +177,7 @@ public sealed class WorldInstallerPlugin : BaseUnityPlugin
         ResetRequested = false;
         resetToggle.onValueChanged.AddListener(value => { ResetRequested = value; Logger.LogInfo("3.5 reset request on Start: " + (value ? "requested" : "disabled")); });
         int replaced = 0;
+        var labels = new System.Collections.Generic.HashSet<Component>();
         foreach (var component in go.GetComponentsInChildren<Component>(true))
         {
             if (component == null) continue;
@@ -189,6 +190,7 @@ public sealed class WorldInstallerPlugin : BaseUnityPlugin
             // replaced, leaving other text alone.
             if (!string.IsNullOrEmpty(current) && !current.Contains("server") && !current.Contains("Server") && !current.Contains("сервер") && !current.StartsWith("$")) continue;
             textProperty.SetValue(component, "Загрузить новое сохранение", null);
+            labels.Add(component);
             replaced++;
         }
         if (replaced == 0) Logger.LogWarning("2.7: native label not found; inspect child text components.");
@@ -207,11 +209,11 @@ public sealed class WorldInstallerPlugin : BaseUnityPlugin
             rect.localPosition = sourceRect.localPosition + offset;
         }
         go.SetActive(true);
-        // Labels are written again after activation, since text components may reset them when
-        // enabled.
+        // The labels replaced above are written again after activation, since text components may
+        // reset them when enabled.
         foreach (var component in go.GetComponentsInChildren<Component>(true))
         {
-            if (component == null) continue;
+            if (component == null || !labels.Contains(component)) continue;
             if (component.GetType().Name.IndexOf("TextMeshPro", StringComparison.OrdinalIgnoreCase) < 0 && !(component is Text)) continue;
             var property = component.GetType().GetProperty("text");
             if (property is not null && property.CanWrite && property.PropertyType == typeof(string)) property.SetValue(component, "Загрузить новое сохранение", null);

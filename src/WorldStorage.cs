@@ -58,6 +58,7 @@ internal static class WorldStorage
         var rollback = Path.Combine(parent, ".vwi-rollback-" + Guid.NewGuid().ToString("N"));
         bool oldMoved = false;
         bool replaced = false;
+        bool validated = false;
         try
         {
             if (!Directory.Exists(source)) throw new DirectoryNotFoundException("Bundle missing: " + source);
@@ -69,6 +70,7 @@ internal static class WorldStorage
             Directory.Move(temp, target);
             replaced = true;
             ValidateCopy(source, target);
+            validated = true;
             log.LogInfo("3.7 LIVE RESET COMPLETE: " + target + " (no permanent backup)");
             return true;
         }
@@ -93,8 +95,8 @@ internal static class WorldStorage
         finally
         {
             Cleanup(temp, log);
-            // The old copy is deleted only after the replacement is in place.
-            if (replaced && Directory.Exists(target) && Directory.Exists(rollback)) Cleanup(rollback, log);
+            // The old copy is deleted only after the replacement is in place and validated.
+            if (validated && Directory.Exists(target) && Directory.Exists(rollback)) Cleanup(rollback, log);
         }
     }
     /// <summary>
