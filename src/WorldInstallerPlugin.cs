@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -177,14 +178,14 @@ public sealed class WorldInstallerPlugin : BaseUnityPlugin
         ResetRequested = false;
         resetToggle.onValueChanged.AddListener(value => { ResetRequested = value; Logger.LogInfo("3.5 reset request on Start: " + (value ? "requested" : "disabled")); });
         int replaced = 0;
-        var labels = new System.Collections.Generic.HashSet<Component>();
+        var labels = new HashSet<Component>();
         foreach (var component in go.GetComponentsInChildren<Component>(true))
         {
             if (component == null) continue;
             var componentType = component.GetType();
             if (componentType.Name.IndexOf("TextMeshPro", StringComparison.OrdinalIgnoreCase) < 0 && !(component is Text)) continue;
             var textProperty = componentType.GetProperty("text");
-            if (!(textProperty is not null && textProperty.CanWrite && textProperty.PropertyType == typeof(string))) continue;
+            if (textProperty is null || !textProperty.CanWrite || textProperty.PropertyType != typeof(string)) continue;
             var current = textProperty.GetValue(component, null) as string;
             // Only empty labels, server-related text, or unresolved "$" localization keys are
             // replaced, leaving other text alone.
@@ -196,16 +197,16 @@ public sealed class WorldInstallerPlugin : BaseUnityPlugin
         if (replaced == 0) Logger.LogWarning("2.7: native label not found; inspect child text components.");
         var rect = go.GetComponent<RectTransform>();
         var sourceRect = source.GetComponent<RectTransform>();
-        var sourceButton = button.GetComponent<RectTransform>();
-        if (rect != null && sourceRect != null && sourceButton != null)
+        var buttonRect = button.GetComponent<RectTransform>();
+        if (rect != null && sourceRect != null && buttonRect != null)
         {
-            var targetWorldCenter = sourceButton.TransformPoint(sourceButton.rect.center);
+            var targetWorldCenter = buttonRect.TransformPoint(buttonRect.rect.center);
             var targetInParent = rect.parent.InverseTransformPoint(targetWorldCenter);
             var sourceInParent = rect.parent.InverseTransformPoint(sourceRect.TransformPoint(sourceRect.rect.center));
             // Vertical only: places the checkbox centre 13 units above the Start button's top
             // edge. Example: button centre y=-200, height 40, source centre y=-150 gives offset
             // -200+20+13+150 = -17.
-            var offset = new Vector3(0, targetInParent.y + sourceButton.rect.height * 0.5f + 13f - sourceInParent.y, 0);
+            var offset = new Vector3(0, targetInParent.y + buttonRect.rect.height * 0.5f + 13f - sourceInParent.y, 0);
             rect.localPosition = sourceRect.localPosition + offset;
         }
         go.SetActive(true);
