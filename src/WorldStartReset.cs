@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 
 namespace ValheimWorldInstaller;
@@ -33,14 +34,14 @@ internal static class WorldStartReset
                 return false;
             // Looked up by shape because the enum type is only reached through reflection; missing
             // it aborts after the files were already replaced.
-            var invalidate = typeof(SaveSystem).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+            var invalidate = typeof(SaveSystem).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static)
                 .FirstOrDefault(m => m.Name == "InvalidateCache" && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.IsEnum);
             if (invalidate is null) throw new MissingMethodException("SaveSystem.InvalidateCache(SaveDataType)");
             var saveType = invalidate.GetParameters()[0].ParameterType;
             // Accepts either "World" or "Worlds" as the enum member name.
-            var worldKind = System.Enum.GetNames(saveType).FirstOrDefault(n => string.Equals(n, "World", StringComparison.OrdinalIgnoreCase) || string.Equals(n, "Worlds", StringComparison.OrdinalIgnoreCase));
-            if (worldKind is null) throw new InvalidOperationException("No world entry in " + saveType.FullName + ": " + string.Join(", ", System.Enum.GetNames(saveType)));
-            invalidate.Invoke(null, new object[] { System.Enum.Parse(saveType, worldKind) });
+            var worldKind = Enum.GetNames(saveType).FirstOrDefault(n => string.Equals(n, "World", StringComparison.OrdinalIgnoreCase) || string.Equals(n, "Worlds", StringComparison.OrdinalIgnoreCase));
+            if (worldKind is null) throw new InvalidOperationException("No world entry in " + saveType.FullName + ": " + string.Join(", ", Enum.GetNames(saveType)));
+            invalidate.Invoke(null, new object[] { Enum.Parse(saveType, worldKind) });
             SaveSystem.ForceRefreshCache();
             SaveSystem.ClearWorldListCache(true);
             // The world is re-read after the cache is cleared, so the selection points at freshly
@@ -53,7 +54,7 @@ internal static class WorldStartReset
                 return false;
             }
             uint refreshedSave = replacement.SaveNumber();
-            log.LogInfo("3.7.2 refreshed: name=" + replacement.m_worldName + ", source=" + replacement.m_fileSource.ToString() + ", save=" + replacement.SaveNumber().ToString());
+            log.LogInfo("3.7.2 refreshed: name=" + replacement.m_worldName + ", source=" + replacement.m_fileSource + ", save=" + replacement.SaveNumber());
             log.LogInfo("3.7: old save number=" + selected!.SaveNumber() + ", refreshed save number=" + refreshedSave);
             // A zero save number is treated as a failed load and Start stays blocked.
             if (refreshedSave == 0)
@@ -62,9 +63,8 @@ internal static class WorldStartReset
                 return false;
             }
             AccessTools.Field(typeof(FejdStartup), "m_world").SetValue(__instance, replacement);
-            var worldsField = AccessTools.Field(typeof(FejdStartup), "m_worlds");
-            worldsField.SetValue(__instance, refreshed);
-            AccessTools.Method(typeof(FejdStartup), "UpdateWorldList", new System.Type[] { typeof(bool) })?.Invoke(__instance, new object[] { true });
+            AccessTools.Field(typeof(FejdStartup), "m_worlds").SetValue(__instance, refreshed);
+            AccessTools.Method(typeof(FejdStartup), "UpdateWorldList", new[] { typeof(bool) })?.Invoke(__instance, new object[] { true });
             // Set again because UpdateWorldList can change m_world while rebuilding the list.
             AccessTools.Field(typeof(FejdStartup), "m_world").SetValue(__instance, replacement);
             log.LogWarning("3.7: replacement verified by vanilla list; select the world and press Start again (checkbox OFF). This click was intentionally blocked.");
