@@ -14,7 +14,7 @@ internal static class WorldStorage
     internal static string Source(string name) => Path.Combine(Paths.ConfigPath, "ValheimWorldInstaller", "Worlds", name);
     internal static string Destination(string name)
     {
-        string appData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
+        string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
         // LocalLow is taken as the sibling of LocalApplicationData (Windows layout).
         return Path.Combine(Path.GetFullPath(Path.Combine(appData, "..", "LocalLow")), "IronGate", "Valheim", "worlds_local", name);
     }
