@@ -54,7 +54,7 @@ internal static class WorldStartReset
                 return false;
             }
             uint refreshedSave = replacement.SaveNumber();
-            log.LogInfo("3.7.2 refreshed: name=" + replacement.m_worldName + ", source=" + replacement.m_fileSource + ", save=" + replacement.SaveNumber());
+            log.LogInfo("3.7.2 refreshed: name=" + replacement.m_worldName + ", source=" + replacement.m_fileSource + ", save=" + refreshedSave);
             log.LogInfo("3.7: old save number=" + selected!.SaveNumber() + ", refreshed save number=" + refreshedSave);
             // A zero save number is treated as a failed load and Start stays blocked.
             if (refreshedSave == 0)
